@@ -9,7 +9,7 @@ public sealed class LisansYuku
     public string Urun { get; set; } = string.Empty;
 
     [JsonPropertyName("tur")]
-    public string LicenseKind { get; set; } = "tam";
+    public string Tur { get; set; } = "tam";
 
     [JsonPropertyName("no")]
     public string LisansNo { get; set; }
