@@ -30,20 +30,21 @@ internal sealed class RegistryKey : IDisposable
 
     public RegistryKey CreateSubKey(string subkey) => new(Directory.CreateDirectory(AltKlasor(subkey)).FullName);
 
-    public object? GetValue(string name) =>
-        File.Exists(Path.Combine(_klasor, name)) ? File.ReadAllText(Path.Combine(_klasor, name)) : null;
+    public object? GetValue(string name) => File.Exists(DegerDosyasi(name)) ? File.ReadAllText(DegerDosyasi(name)) : null;
 
     public void SetValue(string name, object value) =>
-        File.WriteAllText(Path.Combine(_klasor, name), Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+        File.WriteAllText(DegerDosyasi(name), Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
 
     public void DeleteValue(string name, bool throwOnMissingValue)
     {
-        if (!File.Exists(Path.Combine(_klasor, name)) && throwOnMissingValue)
+        if (throwOnMissingValue && !File.Exists(DegerDosyasi(name)))
             throw new ArgumentException($"Değer yok: {name}", nameof(name));
-        File.Delete(Path.Combine(_klasor, name));
+        File.Delete(DegerDosyasi(name));
     }
 
     public void Dispose() { }
+
+    private string DegerDosyasi(string ad) => Path.Combine(_klasor, ad);
 
     private string AltKlasor(string yol) =>
         Path.Combine([_klasor, .. yol.Split('\\', StringSplitOptions.RemoveEmptyEntries)]);
