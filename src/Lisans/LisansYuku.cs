@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Serialization;
 
 namespace ALMERO.Lisans;
@@ -22,25 +23,25 @@ public sealed class LisansYuku
     public string BilgisayarKodu { get; set; } = string.Empty;
 
     [JsonPropertyName("vt")]
-    public string VerilisTarihi { get; set; } = TarihMetni(System.DateTime.Today);
+    public string VerilisTarihi { get; set; } = TarihMetni(DateTime.Today);
 
     /// <summary>Boşsa lisans süresizdir.</summary>
     [JsonPropertyName("bt")]
     public string BitisTarihi { get; set; }
 
     [JsonIgnore]
-    public System.DateTime? Bitis => TarihCoz(BitisTarihi);
+    public DateTime? Bitis => TarihCoz(BitisTarihi);
 
     [JsonIgnore]
-    public System.DateTime? Verilis => TarihCoz(VerilisTarihi);
+    public DateTime? Verilis => TarihCoz(VerilisTarihi);
 
     [JsonIgnore]
     public bool Suresiz => Bitis is null;
 
-    public static string TarihMetni(System.DateTime tarih) => tarih.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+    public static string TarihMetni(DateTime tarih) => tarih.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    internal static System.DateTime? TarihCoz(string metin) =>
-        System.DateTime.TryParseExact(metin, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.None, out var sonuc)
+    internal static DateTime? TarihCoz(string metin) =>
+        DateTime.TryParseExact(metin, "yyyy-MM-dd", CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out var sonuc)
             ? sonuc : null;
 }
