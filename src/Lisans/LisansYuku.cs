@@ -10,7 +10,7 @@ public sealed class LisansYuku
     public string Urun { get; set; } = string.Empty;
 
     [JsonPropertyName("tur")]
-    public string Tur { get; set; } = "tam";
+    public string Tur { get; set; } = LisansKodlayici.TurLisans;
 
     [JsonPropertyName("no")]
     public string LisansNo { get; set; }
