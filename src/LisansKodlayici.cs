@@ -181,13 +181,13 @@ public static partial class LisansKodlayici
     public static string Temizle(string? anahtar)
     {
         if (anahtar is null) return string.Empty;
-        var bos = new StringBuilder(anahtar.Length);
+        var temiz = new StringBuilder(anahtar.Length);
         foreach (var ch in anahtar)
         {
             if (char.IsWhiteSpace(ch) || ch == '\u200B' || ch == '\uFEFF') continue;
-            bos.Append(ch);
+            temiz.Append(ch);
         }
-        return bos.ToString();
+        return temiz.ToString();
     }
 
     private static string B64Url(byte[] veri) =>
